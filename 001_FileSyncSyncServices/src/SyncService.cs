@@ -495,7 +495,7 @@ public class SyncService
 				if (info.Length > 256L * 1024 * 1024)
 				{
 					// Too large to decode: reported as a failed extraction instead of being read.
-					photo = new ExtractedPhoto(new MediaExtractResult(Failed: true, Reason: "The photo is too large to read."), Array.Empty<byte>(), Array.Empty<byte>());
+					photo = new ExtractedPhoto(new MediaExtractResult(Failed: true, Error: "The photo is too large to read."), Array.Empty<byte>(), Array.Empty<byte>());
 				}
 				else
 				{
@@ -506,7 +506,7 @@ public class SyncService
 					photo = await Task.Run(() =>
 					{
 						var result = MediaExtractor.Extract(bytes, item.RelativePath, captured, out var reason);
-						return result ?? new ExtractedPhoto(new MediaExtractResult(Failed: true, Reason: reason), Array.Empty<byte>(), Array.Empty<byte>());
+						return result ?? new ExtractedPhoto(new MediaExtractResult(Failed: true, Error: reason), Array.Empty<byte>(), Array.Empty<byte>());
 					}, ct);
 				}
 				if (await UploadExtractionAsync(s, server, item.Hash, photo, ct))
@@ -850,7 +850,7 @@ public class SyncService
 					{
 						ok = await _udp.DownloadAsync(server.ServerId, s.ApiKey, source.ClientName, source.RelativePath, tmp, ct, resumeFrom,
 							onProgress: blocksConfirmed => PartFile.SaveProgress(tmp, source.Hash, blocksConfirmed),
-							onAllocationKnown: need =>
+							admit: need =>
 							{
 								if (Space is null) return true;
 								lease = Space.TryReserve(spaceRoot, need);

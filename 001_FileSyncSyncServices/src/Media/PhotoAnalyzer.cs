@@ -83,8 +83,8 @@ public sealed class PhotoAnalyzer : IPhotoAnalyzer, IDisposable {
                 Y: f.Y / bitmap.Height,
                 W: f.W / bitmap.Width,
                 H: f.H / bitmap.Height,
-                Age: ages[i],
-                Score: f.Score))
+                AgeEstimate: ages[i],
+                Confidence: f.Score))
             .ToList();
         return new PhotoAnalysis(embedding, results);
     }

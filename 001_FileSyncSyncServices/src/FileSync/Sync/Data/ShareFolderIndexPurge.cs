@@ -14,8 +14,8 @@ public static class ShareFolderIndexPurge
         IDbContextFactory<FileIndexContext> factory, int shareId,
         string? oldDescriptor, string newDescriptor, CancellationToken ct = default)
     {
-        var newFolders = LocalFileStore.ParseArrow(newDescriptor);
-        var oldFolders = LocalFileStore.ParseArrow(oldDescriptor);
+        var newFolders = ShareFolderSet.Parse(newDescriptor);
+        var oldFolders = ShareFolderSet.Parse(oldDescriptor);
 
         // Two folders are equal only when the prefix matches exactly and both roots resolve to the
         // same full path. A changed root therefore counts as one removal plus one addition.
@@ -39,8 +39,8 @@ public static class ShareFolderIndexPurge
         // without any path matching.
         if (removed.Any(folder => folder.Prefix.Length == 0))
         {
-            purged = await db.FileItems
-                .Where(fi => !fi.IsDeleted && fi.ShareId == shareId)
+            purged = await db.Files
+                .Where(fi => !fi.Deleted && fi.ShareId == shareId)
                 .ExecuteDeleteAsync(ct);
         }
         else if (removed.Length > 0)
@@ -49,8 +49,8 @@ public static class ShareFolderIndexPurge
 
             // Prefix matching is done in memory, so the share's live paths are loaded in full. The
             // separator check keeps prefix "docs" from matching "docs2/a".
-            var paths = (await db.FileItems
-                    .Where(fi => !fi.IsDeleted && fi.ShareId == shareId)
+            var paths = (await db.Files
+                    .Where(fi => !fi.Deleted && fi.ShareId == shareId)
                     .Select(fi => fi.RelativePath)
                     .ToListAsync(ct))
                 .Where(path => prefixes.Any(prefix =>
@@ -60,8 +60,8 @@ public static class ShareFolderIndexPurge
 
             if (paths.Count > 0)
             {
-                purged = await db.FileItems
-                    .Where(fi => !fi.IsDeleted && fi.ShareId == shareId && paths.Contains(fi.RelativePath))
+                purged = await db.Files
+                    .Where(fi => !fi.Deleted && fi.ShareId == shareId && paths.Contains(fi.RelativePath))
                     .ExecuteDeleteAsync(ct);
             }
         }
@@ -75,9 +75,9 @@ public static class ShareFolderIndexPurge
 
         if (addedPrefixes.Length > 0)
         {
-            // Only deleted rows with a sync path are considered for restoring.
-            var deletedPaths = (await db.FileItems
-                    .Where(fi => fi.IsDeleted && fi.ShareId == shareId && fi.SyncPath != null)
+            // Only deleted rows under an added prefix are considered for restoring.
+            var deletedPaths = (await db.Files
+                    .Where(fi => fi.Deleted && fi.ShareId == shareId)
                     .Select(fi => fi.RelativePath)
                     .ToListAsync(ct))
                 .Where(path => addedPrefixes.Any(prefix =>
@@ -87,9 +87,9 @@ public static class ShareFolderIndexPurge
 
             if (deletedPaths.Count > 0)
             {
-                promoted = await db.FileItems
-                    .Where(fi => fi.IsDeleted && fi.ShareId == shareId && deletedPaths.Contains(fi.RelativePath))
-                    .ExecuteUpdateAsync(s => s.SetProperty(fi => fi.IsDeleted, false), ct);
+                promoted = await db.Files
+                    .Where(fi => fi.Deleted && fi.ShareId == shareId && deletedPaths.Contains(fi.RelativePath))
+                    .ExecuteUpdateAsync(s => s.SetProperty(fi => fi.Deleted, false), ct);
             }
         }
 

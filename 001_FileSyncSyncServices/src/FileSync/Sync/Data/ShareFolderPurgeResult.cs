@@ -1,8 +1,9 @@
 namespace FileSync.Sync.Data;
 
 /// <summary>
-/// Tally of what was removed when a shared folder was purged.
+/// Tally of what a folder change did to the index: live rows deleted under removed folders,
+/// deleted rows restored under added ones.
 /// </summary>
 public readonly record struct ShareFolderPurgeResult(
-    int FileAcksDeleted,
-    int FileEntriesDeleted);
+    int FileEntriesDeleted,
+    int FileEntriesRestored);

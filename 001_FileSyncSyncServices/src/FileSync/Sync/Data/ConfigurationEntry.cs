@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 public class ConfigurationEntry
 {

@@ -1,7 +1,7 @@
 using FileSync.Dto;
 using Microsoft.Win32.SafeHandles;
 
-namespace FileSync.Client.Services;
+namespace FileSync.Sync.Services;
 
 /// <summary>
 /// Receiver-side reassembly of one block-synchronized transfer: chunk data goes straight to

@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 /// <summary>
 /// The local index of the share's known peers, kept as a mirror of the most
@@ -19,26 +19,26 @@ public class PeerStore
 		// EnsureCreated leaves an existing table alone, so an older key layout is rebuilt next.
 		db.Database.EnsureCreated();
 
-		SchemaMigration.RebuildIfKeyMissing(db, "Peers", "ShareId");
+		SchemaMigration.RebuildIfKeyMissing(db, "Peers", "ServerId");
 	}
 
 	/// <summary>
-	/// Replaces the mirror of <paramref name="shareId"/> with the given clients:
-	/// added or refreshed peers are upserted, peers absent from the server view
+	/// Replaces the mirror of <paramref name="shareId"/> on <paramref name="serverId"/> with the
+	/// given clients: added or refreshed peers are upserted, peers absent from the server view
 	/// are removed.
 	/// </summary>
-	public async Task SaveAsync(int shareId, IReadOnlyList<FileSync.Dto.ClientInfo> clients, CancellationToken ct = default)
+	public async Task SaveAsync(int shareId, int serverId, IReadOnlyList<FileSync.Dto.ClientInfo> clients, CancellationToken ct = default)
 	{
 		var db = await this._factory.CreateDbContextAsync(ct);
 		await using var _ = db.ConfigureAwait(false);
 
 		// Loaded once so every incoming client is matched without a query per client.
-		var inShare = await db.Peers.Where(p => p.ShareId == shareId).ToDictionaryAsync(p => p.Name, ct);
+		var inShare = await db.Peers.Where(p => p.ShareId == shareId && p.ServerId == serverId).ToDictionaryAsync(p => p.Name, ct);
 
 		// Names seen in this call; any stored peer not listed is removed below. An empty client
 		// list clears the share.
 		var incoming = new HashSet<string>();
-		foreach (var client in clients)
+		foreach (var client in clients ?? [])
 		{
 			incoming.Add(client.Name);
 
@@ -55,6 +55,7 @@ public class PeerStore
 				{
 					Name = client.Name,
 					ShareId = shareId,
+					ServerId = serverId,
 					IpAddress = client.IpAddress,
 					Port = client.Port,
 					CreatedUtc = client.CreatedUtc,
@@ -73,6 +74,15 @@ public class PeerStore
 
 		// Inserts, updates and deletes are saved together in one SaveChanges call.
 		await db.SaveChangesAsync(ct);
+	}
+
+	/// <summary>Drops the peers listed by servers that are no longer configured.</summary>
+	public async Task PruneServersAsync(IReadOnlyCollection<int> serverIds, CancellationToken ct = default)
+	{
+		var db = await this._factory.CreateDbContextAsync(ct);
+		await using var _ = db.ConfigureAwait(false);
+
+		await db.Peers.Where(p => !serverIds.Contains(p.ServerId)).ExecuteDeleteAsync(ct);
 	}
 
 	/// <summary>Drops all cached peers for a share being removed.</summary>

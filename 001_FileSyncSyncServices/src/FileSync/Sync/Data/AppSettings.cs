@@ -1,4 +1,4 @@
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 /// <summary>
 /// App-wide preferences. Per-share state (share name, sync folder) lives in
@@ -28,4 +28,7 @@ public class AppSettings
 
 	/// <summary>Base URL of the file server.</summary>
 	public string ApiUrl { get; set; } = "";
+
+	/// <summary>Analyse photos with the server's models (never on battery).</summary>
+	public bool AnalyzePhotos { get; set; } = false;
 }

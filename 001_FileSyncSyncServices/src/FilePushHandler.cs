@@ -2,9 +2,10 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using FileSync.Dto;
+using FileSync.Sync.Services.Storage;
 using Microsoft.Extensions.Logging;
 
-namespace FileSync.Client.Services;
+namespace FileSync.Sync.Services;
 
 /// <summary>
 /// The receiving half of a server-initiated file push. The server announces <b>intent</b>;

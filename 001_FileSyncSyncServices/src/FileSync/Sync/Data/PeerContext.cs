@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 public class PeerContext : DbContext
 {
@@ -15,8 +15,8 @@ public class PeerContext : DbContext
 
 	protected override void OnModelCreating(ModelBuilder modelBuilder)
 	{
-		// Peer names are unique only within a share.
+		// Peer names are unique only within a share and the server that listed them.
 		modelBuilder.Entity<Peer>()
-			.HasKey(p => new { p.ShareId, p.Name });
+			.HasKey(p => new { p.ShareId, p.ServerId, p.Name });
 	}
 }

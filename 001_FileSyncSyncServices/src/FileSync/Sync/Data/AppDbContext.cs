@@ -1,11 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 public class AppDbContext : DbContext
 {
 	public DbSet<ConfigurationEntry> Configuration => this.Set<ConfigurationEntry>();
 	public DbSet<ShareConfig> Shares => this.Set<ShareConfig>();
+	public DbSet<ServerConfig> Servers => this.Set<ServerConfig>();
+	public DbSet<ServerShare> ServerShares => this.Set<ServerShare>();
 
 	/// <summary>Parameterless constructor used when running migrations at design time.</summary>
 	public AppDbContext() { }
@@ -32,5 +34,9 @@ public class AppDbContext : DbContext
 			.HasKey(c => c.Key);
 		modelBuilder.Entity<ShareConfig>()
 			.HasKey(s => s.Id);
+		modelBuilder.Entity<ServerConfig>()
+			.HasKey(s => s.Id);
+		modelBuilder.Entity<ServerShare>()
+			.HasKey(s => new { s.ShareId, s.ServerId });
 	}
 }

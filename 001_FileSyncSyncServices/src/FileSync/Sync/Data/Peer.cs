@@ -1,8 +1,9 @@
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 public class Peer
 {
 	public int ShareId { get; set; }
+	public int ServerId { get; set; }
 	public string Name { get; set; } = "";
 	public string IpAddress { get; set; } = "";
 	public int Port { get; set; }

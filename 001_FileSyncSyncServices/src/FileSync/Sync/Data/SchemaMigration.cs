@@ -2,17 +2,30 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.Data.Common;
 
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 internal static class SchemaMigration
 {
-	/// <summary>Upgrades a pre-share-support file index schema in place.</summary>
-	public static void UpgradeFileIndex(DbContext db)
+	/// <summary>
+	/// Creates the file index, or upgrades a pre-share-support or single-server one in place:
+	/// the one server's acknowledgements (Files.CapturedOnServerUtc) become FileAcks rows of
+	/// <paramref name="legacyAckServerId"/>.
+	/// </summary>
+	public static void UpgradeFileIndex(DbContext db, int? legacyAckServerId)
 	{
+		db.Database.EnsureCreated();
 		RebuildIfKeyMissing(db, "Files", "ShareId");
 		// Fails once the column already exists; TryExec swallows the error, so the call can
 		// repeat.
 		TryExec(db, "ALTER TABLE Files ADD COLUMN SizeBytes INTEGER NULL");
+		db.Database.ExecuteSqlRaw("CREATE TABLE IF NOT EXISTS FileAcks (ShareId INTEGER NOT NULL, ServerId INTEGER NOT NULL, RelativePath TEXT NOT NULL, CapturedOnServerUtc TEXT NOT NULL, CONSTRAINT PK_FileAcks PRIMARY KEY (ShareId, ServerId, RelativePath))");
+
+		if (legacyAckServerId is { } serverId)
+		{
+			// Cleared once moved, so a later resync's cleared acks are not brought back.
+			db.Database.ExecuteSql($"INSERT INTO FileAcks (ShareId, ServerId, RelativePath, CapturedOnServerUtc) SELECT ShareId, {serverId}, RelativePath, CapturedOnServerUtc FROM Files WHERE CapturedOnServerUtc IS NOT NULL ON CONFLICT DO NOTHING");
+			db.Database.ExecuteSqlRaw("UPDATE Files SET CapturedOnServerUtc = NULL WHERE CapturedOnServerUtc IS NOT NULL");
+		}
 	}
 
 	/// <summary>
@@ -29,6 +42,9 @@ internal static class SchemaMigration
 		// Creates the table only when it is absent; an existing old-layout table is left for
 		// UpgradeShares.
 		TryExec(db, "CREATE TABLE IF NOT EXISTS Shares (Id INTEGER NOT NULL CONSTRAINT PK_Shares PRIMARY KEY AUTOINCREMENT, FileShareName TEXT NOT NULL, SyncFolder TEXT NOT NULL DEFAULT '', ApiKey TEXT NOT NULL DEFAULT '', ServerShareId INTEGER NULL)");
+		// The server list and the per-server share ids came after the single-server layout.
+		TryExec(db, "CREATE TABLE IF NOT EXISTS Servers (Id INTEGER NOT NULL CONSTRAINT PK_Servers PRIMARY KEY AUTOINCREMENT, ApiUrl TEXT NOT NULL, SortOrder INTEGER NOT NULL)");
+		TryExec(db, "CREATE TABLE IF NOT EXISTS ServerShares (ShareId INTEGER NOT NULL, ServerId INTEGER NOT NULL, ServerShareId INTEGER NOT NULL, CONSTRAINT PK_ServerShares PRIMARY KEY (ShareId, ServerId))");
 
 		UpgradeShares(db);
 	}

@@ -1,4 +1,4 @@
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 public class FileEntry
 {

@@ -1,6 +1,6 @@
 using System.Reflection;
 
-namespace FileSync.Client;
+namespace FileSync.Sync.Services;
 
 /// <summary>The client version stamp: <c>MAJOR.MINOR.PATCH</c>, no build metadata.</summary>
 public static class AppInfo

@@ -1,10 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 
-namespace FileSync.Client.Data;
+namespace FileSync.Sync.Data;
 
 public class FileIndexContext : DbContext
 {
 	public DbSet<FileEntry> Files => this.Set<FileEntry>();
+	public DbSet<FileAck> FileAcks => this.Set<FileAck>();
 
 	/// <summary>Parameterless constructor used when running migrations at design time.</summary>
 	public FileIndexContext() { }
@@ -28,5 +29,8 @@ public class FileIndexContext : DbContext
 		// One row per path within each share; the same relative path may exist in several shares.
 		modelBuilder.Entity<FileEntry>()
 			.HasKey(f => new { f.ShareId, f.RelativePath });
+		// The key is what the acknowledgement upsert's ON CONFLICT names.
+		modelBuilder.Entity<FileAck>()
+			.HasKey(a => new { a.ShareId, a.ServerId, a.RelativePath });
 	}
 }
