@@ -66,4 +66,19 @@ public class ShareFolderSetTests
         Assert.Equal(when, store.Stat("photos/sub/c.jpg")!.ModifiedUtc);
         Assert.False(store.Promote(tmp, "photos/.filesync.tmp/d", "", when, when, NullLogger.Instance));
     }
+
+    [Fact]
+    public void The_disk_guard_counts_downloads_in_flight_against_the_free_space_floor()
+    {
+        var guard = new DiskSpaceGuard(100) { FreeBytesOf = _ => 1000 };
+        var lease = guard.TryReserve("/", 800);
+
+        Assert.NotNull(lease);
+        Assert.Null(guard.TryReserve("/", 150));
+        Assert.False(guard.Permits("/", 150));
+        Assert.False(guard.IsBelowFloor("/"));
+        lease!.Dispose();
+        Assert.True(guard.Permits("/", 150));
+        Assert.True(new DiskSpaceGuard(2000) { FreeBytesOf = _ => 1000 }.IsBelowFloor("/"));
+    }
 }
