@@ -46,7 +46,7 @@ public static class SecureUdpProtocol
     public static byte[] Protect(byte type, string shareName, string apiKey, ReadOnlySpan<byte> payload, string sessionId, long sequence)
         => Seal(type, shareName, apiKey, payload, sessionId, sequence);
 
-    public static bool TryPeekShareName(ReadOnlySpan<byte> packet, out string? shareName)
+    public static bool TryPeekShareName(ReadOnlySpan<byte> packet, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out string? shareName)
     {
         shareName = TryReadHeader(packet, out var name, out _, out _) ? name : null;
         return shareName is not null;

@@ -31,12 +31,12 @@ public interface ISyncFileStore
     StoredFileInfo? Stat(string relativePath);
 
     /// <summary>Open a seek-capable read handle for serving bytes to the server.
-    /// The caller disposes it. Throws <see cref="FileNotFoundException"/> for unknown paths.</summary>
-    Task<IRangeReader> OpenReadAsync(string relativePath, CancellationToken ct = default);
+    /// The caller disposes it. Null for unknown paths.</summary>
+    Task<IRangeReader?> OpenReadAsync(string relativePath, CancellationToken ct = default);
 
     /// <summary>Open a plain forward-only stream (folder sync ships sequential bytes).
-    /// The caller disposes it. Throws <see cref="FileNotFoundException"/> for unknown paths.</summary>
-    Task<Stream> OpenSequentialReadAsync(string relativePath, CancellationToken ct = default);
+    /// The caller disposes it. Null for unknown paths.</summary>
+    Task<Stream?> OpenSequentialReadAsync(string relativePath, CancellationToken ct = default);
 
     /// <summary>
     /// Move a fully downloaded/uploaded temp file to its durable location.
@@ -75,5 +75,5 @@ public interface ISyncFileStoreFactory
     /// <summary>
     /// Maps a share descriptor string onto the storage backend that serves it.
     /// </summary>
-    ISyncFileStore Resolve(string descriptor);
+    ISyncFileStore? Resolve(string descriptor);
 }
