@@ -54,9 +54,10 @@ public static class MediaExtractor
         var turned = (int)origin >= (int)SKEncodedOrigin.LeftTop;
         (uprightWidth, uprightHeight) = turned ? (h, w) : (w, h);
 
-        // The codec decodes straight to a smaller size where it can (JPEG: 1/2, 1/4, 1/8).
+        // The codec decodes straight to a smaller size where it can (JPEG: in eighths, to the
+        // nearest), so it is asked for the eighth at or above the scale, never below maxEdge.
         var scale = Math.Min(1f, (float)maxEdge / Math.Max(w, h));
-        var decodedSize = codec.GetScaledDimensions(Math.Max(scale, 0.125f));
+        var decodedSize = codec.GetScaledDimensions(MathF.Ceiling(scale * 8) / 8);
         using var decoded = SKBitmap.Decode(codec, new SKImageInfo(decodedSize.Width, decodedSize.Height, SKColorType.Rgba8888, SKAlphaType.Premul))
             ?? throw new InvalidDataException($"'{Path.GetFileName(relativePath)}' could not be decoded.");
         using var fitted = Fit(decoded, maxEdge);
