@@ -6,6 +6,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using FileSync.Client.Services;
 using FileSync.Client.ViewModels;
 using FileSync.Client.Views;
 using FileSync.Sync.Data;
@@ -29,6 +30,12 @@ public class App : Application
     /// swapped when the sync state changes.
     /// </summary>
     private readonly Dictionary<AppState, WindowIcon> _stateIcons = new();
+
+    /// <summary>Downloads stop while less than this would stay free on the target volume.</summary>
+    private const long MinFreeBytes = 256L * 1024 * 1024;
+
+    /// <summary>How long a folder change waits for sync and hub work to stop.</summary>
+    private static readonly TimeSpan FolderChangeDrainTimeout = TimeSpan.FromSeconds(30);
 
     public override void Initialize()
     {
@@ -90,6 +97,7 @@ public class App : Application
             desktop.ShutdownRequested += (_, _) => udp.Stop();
 
             var sync = _services.GetRequiredService<SyncService>();
+            sync.Space = new DiskSpaceGuard(MinFreeBytes);
             sync.Start();
             desktop.ShutdownRequested += (_, _) => sync.Stop();
             // This may be raised off the UI thread, so Shutdown is posted to the dispatcher. With
@@ -127,7 +135,10 @@ public class App : Application
         services.AddSingleton<UdpPeerService>();
         services.AddSingleton<SyncService>();
         services.AddSingleton<HubConnectionService>();
-        services.AddSingleton<FileSync.Client.Services.FolderChangeCoordinator>();
+        services.AddSingleton(sp => new FileSync.Client.Services.FolderChangeCoordinator(
+            sp.GetRequiredService<SyncService>().StopAsync, sp.GetRequiredService<HubConnectionService>().StopAsync,
+            sp.GetRequiredService<SyncService>().Start, sp.GetRequiredService<HubConnectionService>().Start,
+            FolderChangeDrainTimeout));
         services.AddSingleton<AppStateService>();
 
         services.AddTransient<SettingsViewModel>();
@@ -143,8 +154,8 @@ public class App : Application
     private void SetupTrayIcon(IClassicDesktopStyleApplicationLifetime desktop)
     {
         _stateIcons[AppState.Idle] = LoadIcon("tray-icon.png");
-        _stateIcons[AppState.Syncing] = LoadIcon("tray-icon-sync.png");
-        _stateIcons[AppState.Offline] = LoadIcon("tray-icon-offline.png");
+        _stateIcons[AppState.Transferring] = LoadIcon("tray-icon-sync.png");
+        _stateIcons[AppState.Disconnected] = LoadIcon("tray-icon-offline.png");
 
         var showItem = new NativeMenuItem("Show");
         showItem.Click += (_, _) => _mainWindow?.RestoreFromTray();
@@ -186,8 +197,8 @@ public class App : Application
             _trayIcon.Icon = IconFor(state);
             _trayIcon.ToolTipText = state switch
             {
-                AppState.Syncing => "SyncDrive — Syncing…",
-                AppState.Offline => "SyncDrive — Disconnected",
+                AppState.Transferring => "SyncDrive — Syncing…",
+                AppState.Disconnected => "SyncDrive — Disconnected",
                 _ => "SyncDrive",
             };
         });

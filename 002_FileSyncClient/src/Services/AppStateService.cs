@@ -1,3 +1,5 @@
+using FileSync.Sync.Services;
+
 namespace FileSync.Client.Services;
 
 /// <summary>

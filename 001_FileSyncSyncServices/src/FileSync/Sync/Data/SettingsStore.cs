@@ -78,6 +78,21 @@ public class SettingsStore
 		Changed?.Invoke();
 	}
 
+	/// <summary>
+	/// A Debug build on an empty settings.db starts with this machine's name, the local
+	/// development server and the window shown; a Release build leaves it empty.
+	/// </summary>
+	public void SeedDebugDefaultsIfEmpty()
+	{
+#if DEBUG
+		using (var db = _factory.CreateDbContext())
+			if (db.Configuration.Any() || db.Shares.Any() || db.Servers.Any())
+				return;
+		Save(new AppSettings { ClientName = Environment.MachineName, StartMinimized = false });
+		SaveServers(["https://localhost:7119"]);
+#endif
+	}
+
 	public List<ShareConfig> LoadShares()
 	{
 		using var db = _factory.CreateDbContext();
