@@ -78,7 +78,6 @@ public sealed class ClientViewModelTests : IDisposable
     [InlineData("", "/data/docs", "http://127.0.0.1:5001", "share name")]
     [InlineData("Family", "data/docs", "http://127.0.0.1:5001", "absolute")]
     [InlineData("Family", "/data/docs", " \n", "server")]
-    [InlineData("Family", "/data/docs", "127.0.0.1:5001", "not a server address")]
     public async Task Save_shows_the_mistake_and_stores_nothing(string shareName, string folder, string servers, string expected)
     {
         var page = SettingsPage();

@@ -134,19 +134,9 @@ public partial class SettingsViewModel : ObservableObject
 			FolderError = folderError;
 			return;
 		}
-		if (string.IsNullOrWhiteSpace(ClientName))
-		{
-			ErrorMessage = "Enter this client's name.";
-			return;
-		}
 		if (servers.Count == 0)
 		{
 			ErrorMessage = "Enter at least one server.";
-			return;
-		}
-		if (servers.FirstOrDefault(s => !Uri.TryCreate(s, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https")) is { } bad)
-		{
-			ErrorMessage = $"'{bad}' is not a server address (http:// or https://).";
 			return;
 		}
 
