@@ -1,8 +1,11 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
+using FileSync.Dto;
 using FileSync.Sync.Services;
 using FileSync.Sync.Services.Storage;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace FileSync.Tests;
 
@@ -147,6 +150,44 @@ public class SyncEndToEndTests
         {
             using var db = a.Db.Files.CreateDbContext();
             return db.Files.SingleOrDefault(f => f.RelativePath == "gone.txt");
+        }
+    }
+
+    [Fact]
+    public async Task A_push_from_the_server_lands_in_the_share_folder_with_its_times_and_is_indexed()
+    {
+        await using var stub = await StubHost.StartAsync();
+        // One scan an hour: once the first cycle is reported, only the push writes the index.
+        await using var a = new Engine("alpha", [stub.Url], s => s.ScanInterval = TimeSpan.FromHours(1));
+        a.Write("seed.txt", "first cycle"u8.ToArray(), Monday);
+        var hub = new HubConnectionService(a.Settings, a.Db.Files, NullLogger<HubConnectionService>.Instance);
+        var connected = new TaskCompletionSource();
+        hub.HubConnectionChanged += up => { if (up) connected.TrySetResult(); };
+        a.Start();
+        hub.Start();
+        try
+        {
+            await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            await Engine.Until(() => a.Acknowledged("seed.txt"), "the first cycle");
+            var body = "pushed by the server"u8.ToArray();
+            using var http = new HttpClient();
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{stub.Url}/api/push?clientName=alpha&relativePath=inbox/note.txt") { Content = new ByteArrayContent(body) };
+            request.Headers.Add("X-Api-Key", StubHost.Key);
+            var before = DateTime.UtcNow;
+            using var response = await http.SendAsync(request);
+
+            Assert.Equal(new FilePushResult(true, null), await response.Content.ReadFromJsonAsync<FilePushResult>());
+            var path = a.PathOf("inbox/note.txt");
+            Assert.Equal(body, File.ReadAllBytes(path));
+            using var db = a.Db.Files.CreateDbContext();
+            var row = db.Files.Single(f => f.RelativePath == "inbox/note.txt");
+            // The index holds the announced times; the file carries them.
+            Assert.InRange(row.ModifiedUtc, before, DateTime.UtcNow);
+            Assert.Equal((ContentHash.OfFile(path), body.Length, false, row.ModifiedUtc), (row.Hash, row.SizeBytes, row.Deleted, File.GetLastWriteTimeUtc(path)));
+        }
+        finally
+        {
+            await hub.StopAsync(TimeSpan.FromSeconds(10));
         }
     }
 
