@@ -234,7 +234,7 @@ public sealed class HubConnectionService
             }
             var (folder, rest) = ShareFolderSet.Resolve(folders, cmd.RelativePath) ?? new ShareFolderMatch(folders[0], cmd.RelativePath);
             var sharePath = ShareFolderSet.ToSharePath(folder, rest);
-            var handler = new FilePushHandler(_http, _logger, stored => IndexPushedAsync(t.ShareId, sharePath, stored, ct));
+            var handler = new FilePushHandler(_http, _logger, stored => SyncService.IndexStoredFileAsync(_factory, t.ShareId, sharePath, stored.CreatedUtc, stored.ModifiedUtc, stored.Hash, stored.TotalBytes, ct));
             await handler.ReceiveAsync(folder.Path, t.ApiUrl, t.ApiKey, cmd with { RelativePath = rest }, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
@@ -242,25 +242,5 @@ public sealed class HubConnectionService
         {
             _logger.LogWarning(ex, "push[{Share}]: '{Path}' failed", t.ShareName, cmd.RelativePath);
         }
-    }
-
-    /// <summary>Records a pushed file in the index with the metadata the server announced, as a downloaded file is.</summary>
-    private async Task IndexPushedAsync(int shareId, string relativePath, FilePushCommand cmd, CancellationToken ct)
-    {
-        await using var db = await _factory.CreateDbContextAsync(ct);
-        var existing = await db.Files.FirstOrDefaultAsync(f => f.ShareId == shareId && f.RelativePath == relativePath, ct);
-        if (existing is null)
-        {
-            existing = new FileEntry { ShareId = shareId, RelativePath = relativePath };
-            db.Files.Add(existing);
-        }
-        existing.CreatedUtc = cmd.CreatedUtc;
-        existing.ModifiedUtc = cmd.ModifiedUtc;
-        existing.Hash = cmd.Hash;
-        existing.SizeBytes = cmd.TotalBytes;
-        existing.CapturedOnClientUtc = DateTime.UtcNow;
-        existing.CapturedOnServerUtc = null;
-        existing.Deleted = false;
-        await db.SaveChangesAsync(ct);
     }
 }

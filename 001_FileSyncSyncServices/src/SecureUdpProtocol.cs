@@ -32,6 +32,7 @@ public static class SecureUdpProtocol
     private const int TagSize = 16;
     private const int MaxSessionKeys = 10_000;
     private static readonly byte[] Salt = "FileSync UDP v2"u8.ToArray();
+    private static readonly UTF8Encoding StrictUtf8 = new(false, true);
 
     private static readonly ConcurrentDictionary<string, byte[]> ShareKeys = new(StringComparer.Ordinal);
     private static readonly ConcurrentDictionary<(string SessionId, string ApiKey), byte[]> SessionKeys = new();
@@ -136,9 +137,8 @@ public static class SecureUdpProtocol
             return false;
         try
         {
-            var strict = new UTF8Encoding(false, true);
-            shareName = strict.GetString(packet.Slice(2, nameLength));
-            sessionId = sessionLength == 0 ? null : strict.GetString(packet.Slice(3 + nameLength, sessionLength));
+            shareName = StrictUtf8.GetString(packet.Slice(2, nameLength));
+            sessionId = sessionLength == 0 ? null : StrictUtf8.GetString(packet.Slice(3 + nameLength, sessionLength));
             return true;
         }
         catch (DecoderFallbackException)

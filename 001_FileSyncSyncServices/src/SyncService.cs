@@ -916,21 +916,7 @@ public class SyncService
 	{
 		try
 		{
-			await using var db = await _factory.CreateDbContextAsync(ct);
-			var existing = await db.Files.FirstOrDefaultAsync(f => f.ShareId == shareId && f.RelativePath == relativePath, ct);
-			if (existing is null)
-			{
-				existing = new FileEntry { ShareId = shareId, RelativePath = relativePath };
-				db.Files.Add(existing);
-			}
-			existing.CreatedUtc = source.CreatedUtc;
-			existing.ModifiedUtc = source.ModifiedUtc;
-			existing.Hash = source.Hash;
-			existing.SizeBytes = sizeBytes;
-			existing.CapturedOnClientUtc = DateTime.UtcNow;
-			existing.CapturedOnServerUtc = null;
-			existing.Deleted = false;
-			await db.SaveChangesAsync(ct);
+			await IndexStoredFileAsync(_factory, shareId, relativePath, source.CreatedUtc, source.ModifiedUtc, source.Hash, sizeBytes, ct);
 		}
 		catch (OperationCanceledException)
 		{
@@ -941,6 +927,27 @@ public class SyncService
 			// Self-heals on the next scan.
 			_logger.LogWarning(ex, "reconcile: could not index '{RelativePath}' after writing it", relativePath);
 		}
+	}
+
+	/// <summary>Records a file this client just stored (downloaded or pushed) in the index as live, with the given metadata.</summary>
+	internal static async Task IndexStoredFileAsync(IDbContextFactory<FileIndexContext> factory, int shareId, string relativePath,
+		DateTime createdUtc, DateTime modifiedUtc, string hash, long sizeBytes, CancellationToken ct)
+	{
+		await using var db = await factory.CreateDbContextAsync(ct);
+		var existing = await db.Files.FirstOrDefaultAsync(f => f.ShareId == shareId && f.RelativePath == relativePath, ct);
+		if (existing is null)
+		{
+			existing = new FileEntry { ShareId = shareId, RelativePath = relativePath };
+			db.Files.Add(existing);
+		}
+		existing.CreatedUtc = createdUtc;
+		existing.ModifiedUtc = modifiedUtc;
+		existing.Hash = hash;
+		existing.SizeBytes = sizeBytes;
+		existing.CapturedOnClientUtc = DateTime.UtcNow;
+		existing.CapturedOnServerUtc = null;
+		existing.Deleted = false;
+		await db.SaveChangesAsync(ct);
 	}
 
 	/// <summary>

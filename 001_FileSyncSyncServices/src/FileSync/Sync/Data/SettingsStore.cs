@@ -74,6 +74,7 @@ public class SettingsStore
 			Put(db, nameof(settings.AnalyzePhotos), settings.AnalyzePhotos.ToString());
 			Put(db, nameof(settings.ClientName), settings.ClientName);
 			Put(db, nameof(settings.ScanInterval), settings.ScanInterval.ToString("c", CultureInfo.InvariantCulture));
+			db.SaveChanges();
 		}
 		Changed?.Invoke();
 	}
@@ -169,6 +170,7 @@ public class SettingsStore
 			return row.Value;
 		var id = Guid.NewGuid().ToString("N");
 		Put(db, ClientIdKey, id);
+		db.SaveChanges();
 		return id;
 	}
 
@@ -223,6 +225,5 @@ public class SettingsStore
 			db.Configuration.Add(new ConfigurationEntry { Key = key, Value = value });
 		else
 			row.Value = value;
-		db.SaveChanges();
 	}
 }
