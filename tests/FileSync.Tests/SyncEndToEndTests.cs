@@ -157,7 +157,7 @@ public class SyncEndToEndTests
     public async Task A_push_from_the_server_lands_in_the_share_folder_with_its_times_and_is_indexed()
     {
         await using var stub = await StubHost.StartAsync();
-        // One scan an hour: once the first cycle is reported, only the push writes the index.
+        // One scan an hour: once the first scan is done, only the push writes the index.
         await using var a = new Engine("alpha", [stub.Url], s => s.ScanInterval = TimeSpan.FromHours(1));
         a.Write("seed.txt", "first cycle"u8.ToArray(), Monday);
         var hub = new HubConnectionService(a.Settings, a.Db.Files, NullLogger<HubConnectionService>.Instance);
@@ -168,7 +168,7 @@ public class SyncEndToEndTests
         try
         {
             await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            await Engine.Until(() => a.Acknowledged("seed.txt"), "the first cycle");
+            await Engine.Until(() => a.Log.Lines.Any(l => l.StartsWith("scan[Docs]: completed")), "the first scan");
             var body = "pushed by the server"u8.ToArray();
             using var http = new HttpClient();
             using var request = new HttpRequestMessage(HttpMethod.Post, $"{stub.Url}/api/push?clientName=alpha&relativePath=inbox/note.txt") { Content = new ByteArrayContent(body) };
