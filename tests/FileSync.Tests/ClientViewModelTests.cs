@@ -194,8 +194,7 @@ public sealed class ClientViewModelTests : IDisposable
             Assert.True(Shows<FilesView>());
             Assert.Equal(3, files.Files.Count);
             files.SearchText = "REP";
-            for (var i = 0; i < 50 && files.Files.Count != 2; i++)
-                await Task.Delay(100); // the search waits out its debounce
+            await Engine.Until(() => files.Files.Count == 2, "the search after its debounce", 5);
             Assert.Equal(["reports/q1.txt", "reports/q2.txt"], files.Files.Select(f => f.RelativePath));
 
             await vm.ShowPeersCommand.ExecuteAsync(null);
