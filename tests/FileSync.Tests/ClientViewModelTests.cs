@@ -156,6 +156,34 @@ public sealed class ClientViewModelTests : IDisposable
             Assert.Empty(peers.Peers);
     }
 
+    [Fact]
+    public async Task Run_at_startup_writes_the_autostart_entry_and_removes_it_when_turned_off()
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var config = Directory.CreateDirectory(_dir.File("config")).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            await SaveFamilyShareAsync();
+            var entry = Path.Combine(config, "autostart", "filesync.desktop");
+            var page = SettingsPage();
+
+            page.RunAtStartup = true;
+            await page.SaveCommand.ExecuteAsync(null);
+            Assert.Contains($"Exec=\"{Path.Combine(AppContext.BaseDirectory, "FileSync.Client")}\"", File.ReadAllText(entry));
+            Assert.True(AutostartService.IsEnabled(NullLogger.Instance));
+
+            page.RunAtStartup = false;
+            await page.SaveCommand.ExecuteAsync(null);
+            Assert.Null(page.ErrorMessage);
+            Assert.False(File.Exists(entry));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+        }
+    }
+
     [Theory]
     [InlineData(false, true, true, AppState.Disconnected)]
     [InlineData(true, false, false, AppState.Disconnected)]
