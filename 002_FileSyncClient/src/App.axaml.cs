@@ -109,6 +109,18 @@ public class App : Application
             var hub = _services.GetRequiredService<HubConnectionService>();
             hub.Start();
             desktop.ShutdownRequested += (_, _) => hub.Stop();
+
+            // On Exit the tray's D-Bus connection is disposed, and its disconnect can reach the UI
+            // dispatcher from a pool thread after the dispatcher has shut down. That call is
+            // cancelled and would abort the process, so after Exit the app ends with code 0 instead.
+            var exited = false;
+            desktop.Exit += (_, _) => exited = true;
+            AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            {
+                if (!exited || e.ExceptionObject is not OperationCanceledException) return;
+                Log.CloseAndFlush();
+                Environment.Exit(0);
+            };
         }
 
         base.OnFrameworkInitializationCompleted();
