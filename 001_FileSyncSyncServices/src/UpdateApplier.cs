@@ -35,7 +35,8 @@ public static class UpdateApplier
         // script.
         var script = Path.Combine(Path.GetTempPath(), $"filesync-update-{pid}.sh");
         // The helper polls until the process is gone, copies staging over the install, removes
-        // staging, restarts the app detached, then deletes itself.
+        // staging only if the copy succeeded (a failed copy shows its error and keeps the update),
+        // restarts the app detached, then deletes itself.
         var body =
             "#!/usr/bin/env bash\n" +
             $"PID={pid}\n" +
@@ -43,9 +44,8 @@ public static class UpdateApplier
             $"STAGING={Sh(stagingDir)}\n" +
             $"APP={Sh(apphost)}\n" +
             "while kill -0 \"$PID\" 2>/dev/null; do sleep 0.3; done\n" +
-            "cp -a \"$STAGING/.\" \"$INSTALL/\" 2>/dev/null\n" +
+            "if cp -a \"$STAGING/.\" \"$INSTALL/\"; then rm -rf \"$STAGING\"; fi\n" +
             "chmod +x \"$APP\" 2>/dev/null\n" +
-            "rm -rf \"$STAGING\"\n" +
             "nohup \"$APP\" >/dev/null 2>&1 &\n" +
             "rm -f -- \"$0\"\n";
         File.WriteAllText(script, body);
@@ -69,7 +69,7 @@ public static class UpdateApplier
             "tasklist /FI \"PID eq %PID%\" 2>nul | find \"%PID%\" >nul\r\n" +
             "if not errorlevel 1 ( timeout /t 1 /nobreak >nul & goto wait )\r\n" +
             $"xcopy /E /Y /I {Cmd(stagingDir + "\\*")} {Cmd(installDir)} >nul\r\n" +
-            $"rmdir /S /Q {Cmd(stagingDir)}\r\n" +
+            $"if not errorlevel 1 rmdir /S /Q {Cmd(stagingDir)}\r\n" +
             $"start \"\" {Cmd(apphost)}\r\n" +
             "del \"%~f0\"\r\n";
         File.WriteAllText(script, body);

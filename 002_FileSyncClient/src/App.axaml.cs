@@ -100,10 +100,11 @@ public class App : Application
             sync.Space = new DiskSpaceGuard(MinFreeBytes);
             sync.Start();
             desktop.ShutdownRequested += (_, _) => sync.Stop();
-            // This may be raised off the UI thread, so Shutdown is posted to the dispatcher. With
-            // OnExplicitShutdown, this and the tray Exit item are the only ways the app ends.
+            // This may be raised off the UI thread, so the shutdown is posted to the dispatcher. With
+            // OnExplicitShutdown, this and the tray Exit item are the only ways the app ends. Both
+            // use TryShutdown, since Shutdown skips the ShutdownRequested handlers above.
             sync.RestartRequested += () =>
-                Dispatcher.UIThread.Post(() => desktop.Shutdown());
+                Dispatcher.UIThread.Post(() => desktop.TryShutdown());
 
             // Realtime updates from the relay hub. Runs independently of the folder-sync loop.
             var hub = _services.GetRequiredService<HubConnectionService>();
@@ -175,7 +176,7 @@ public class App : Application
         var exitItem = new NativeMenuItem("Exit");
         // With OnExplicitShutdown this is the user's only way to quit. The ShutdownRequested
         // handlers then stop the services.
-        exitItem.Click += (_, _) => desktop.Shutdown();
+        exitItem.Click += (_, _) => desktop.TryShutdown();
 
         _trayIcon = new TrayIcon
         {

@@ -193,6 +193,39 @@ public sealed class ClientViewModelTests : IDisposable
         => Assert.Equal(expected, AppStateService.Resolve(registered, hubUp, transferring));
 
     [AvaloniaFact]
+    public async Task The_files_page_keeps_the_share_picked_last_when_an_earlier_share_loads_late()
+    {
+        var first = await SaveFamilyShareAsync();
+        var second = _settings.SaveShare(new ShareConfig { FileShareName = "Work", SyncFolder = _dir.File("work/"), ApiKey = "w" });
+        await IndexAsync(first, "family.txt");
+        await IndexAsync(second, "work.txt");
+        var gate = new TaskCompletionSource();
+        var files = new FilesViewModel(new FirstLoadWaits(_db.Files, gate.Task), _settings);
+
+        files.SelectedShare = new ShareChoice(first, "Family");
+        files.SelectedShare = new ShareChoice(second, "Work");
+        await Engine.Until(() => files.Files.Count == 1, "the second share's files", 5);
+        gate.SetResult();
+        for (var i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+
+        Assert.Equal("work.txt", files.Files.Single().RelativePath);
+    }
+
+    /// <summary>Holds back the first context it hands out until the gate opens.</summary>
+    private sealed class FirstLoadWaits(Microsoft.EntityFrameworkCore.IDbContextFactory<FileIndexContext> inner, Task gate)
+        : Microsoft.EntityFrameworkCore.IDbContextFactory<FileIndexContext>
+    {
+        private int _calls;
+        public FileIndexContext CreateDbContext() => inner.CreateDbContext();
+
+        public async Task<FileIndexContext> CreateDbContextAsync(CancellationToken ct = default)
+        {
+            if (Interlocked.Increment(ref _calls) == 1) await gate;
+            return inner.CreateDbContext();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Main_window_shows_each_page_with_its_data()
     {
         var id = await SaveFamilyShareAsync();

@@ -72,9 +72,14 @@ public sealed class AppStateService : IDisposable
                     t =>
                     {
                         // A cancelled delay means a later transfer event superseded this one, so
-                        // the flag is left alone.
+                        // the flag is left alone. Cancellation is checked again under the lock,
+                        // since a transfer may start after the delay ends.
                         if (t.IsCanceled) return;
-                        lock (_gate) _transferring = false;
+                        lock (_gate)
+                        {
+                            if (cts.IsCancellationRequested) return;
+                            _transferring = false;
+                        }
                         Recompute();
                     },
                     TaskScheduler.Default);

@@ -80,6 +80,8 @@ public partial class FilesViewModel : ObservableObject
         var list = await db.Files.Where(f => f.ShareId == shareId)
                                   .OrderBy(f => f.RelativePath)
                                   .ToListAsync();
+        // A share picked while this query ran has loaded, or will load, its own files.
+        if (share != SelectedShare) return;
         _shareFiles = list;
         ApplyFilter();
     }

@@ -92,6 +92,8 @@ public partial class LogViewModel : ObservableObject
             text = string.Join('\n', lines);
             // 262144 / 1024 gives "256 KB".
             if (truncated) text += $"\n… (showing last {MaxTailBytes / 1024} KB) …";
+            // A file picked while this one was read shows its own text instead.
+            if (name != SelectedFile) return;
             LogText = text;
         }
         catch (Exception ex)
