@@ -249,14 +249,16 @@ public class UdpPeerService
         _cts = new CancellationTokenSource();
         // Bounded with DropWrite: if the dispatchers ever fall behind, the newest datagram is
         // dropped rather than buffered without limit. Dropped datagrams are recovered by block
-        // retry and NAK rounds, exactly like a lost datagram.
+        // retry and NAK rounds, exactly like a lost datagram. A write dropped this way still
+        // reports success, so the drop is counted here.
         _inbound = Channel.CreateBounded<UdpReceiveResult>(
             new BoundedChannelOptions(InboundQueueCapacity)
             {
                 SingleReader = false,
                 SingleWriter = true,
                 FullMode = BoundedChannelFullMode.DropWrite,
-            });
+            },
+            _ => Interlocked.Increment(ref _dropped));
         _worker = Task.Run(() => ReceiveLoopAsync(_cts.Token));
 
         // The dispatchers run the packet handlers — everything above the socket. Several run in

@@ -72,6 +72,23 @@ public class SettingsAndIndexTests
     }
 
     [Fact]
+    public void A_pre_share_Files_table_is_rebuilt_beside_an_existing_FileAcks_table_and_its_rows()
+    {
+        using var dir = new TempDir();
+        Exec(Path.Combine(dir.Path, "files.db"),
+            "CREATE TABLE Files (RelativePath TEXT NOT NULL PRIMARY KEY, Hash TEXT NOT NULL)",
+            "CREATE TABLE FileAcks (ShareId INTEGER NOT NULL, ServerId INTEGER NOT NULL, RelativePath TEXT NOT NULL, CapturedOnServerUtc TEXT NOT NULL, PRIMARY KEY (ShareId, ServerId, RelativePath))",
+            "INSERT INTO FileAcks VALUES (1, 1, 'a.txt', '2024-01-01 00:00:00')");
+
+        using var files = new Databases(dir.Path).Files.CreateDbContext();
+        SchemaMigration.UpgradeFileIndex(files, null);
+
+        files.Files.Add(Row("a.txt", deleted: false));
+        files.SaveChanges();
+        Assert.Single(files.FileAcks);
+    }
+
+    [Fact]
     public async Task A_folder_change_drops_live_rows_of_removed_folders_and_restores_deleted_rows_of_added_ones()
     {
         using var dir = new TempDir();

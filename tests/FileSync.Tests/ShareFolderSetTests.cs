@@ -61,10 +61,40 @@ public class ShareFolderSetTests
 
         var tmp = dir.File("incoming.part", "new");
         var when = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-        Assert.True(store.Promote(tmp, "photos/sub/c.jpg", "", when, when, NullLogger.Instance));
+        Assert.False(store.Promote(tmp, "photos/sub/c.jpg", ContentHash.OfFile(dir.File("old", "old")), when, when, NullLogger.Instance));
+        Assert.False(File.Exists(tmp) || File.Exists($"{dir.Path}/pics/sub/c.jpg"));
+        tmp = dir.File("incoming.part", "new");
+        Assert.True(store.Promote(tmp, "photos/sub/c.jpg", ContentHash.OfFile(tmp), when, when, NullLogger.Instance));
         Assert.Equal("new", File.ReadAllText($"{dir.Path}/pics/sub/c.jpg"));
         Assert.Equal(when, store.Stat("photos/sub/c.jpg")!.ModifiedUtc);
         Assert.False(store.Promote(tmp, "photos/.filesync.tmp/d", "", when, when, NullLogger.Instance));
+    }
+
+    [Fact]
+    public async Task A_buffered_reader_serves_reads_in_flight_at_two_offsets_each_from_its_own_window()
+    {
+        var reader = new GatedReader();
+        var (first, second) = (new byte[1], new byte[1]);
+        var reads = Task.WhenAll(reader.ReadAsync(first, 0, default).AsTask(), reader.ReadAsync(second, BufferedRangeReader.WindowSize, default).AsTask());
+        reader.Gates[0].SetResult();
+        reader.Gates[1].SetResult();
+        await reads;
+
+        Assert.Equal((1, 2), (first[0], second[0]));
+    }
+
+    /// <summary>Two windows; each fetch fills its window with the window's number, then waits for its gate.</summary>
+    private sealed class GatedReader() : BufferedRangeReader(2L * WindowSize)
+    {
+        public TaskCompletionSource[] Gates { get; } = [new(), new()];
+
+        protected override async ValueTask<int> FetchAsync(Memory<byte> destination, long offset, CancellationToken ct)
+        {
+            var window = (int)(offset / WindowSize);
+            destination.Span.Fill((byte)(window + 1));
+            await Gates[window].Task;
+            return destination.Length;
+        }
     }
 
     [Fact]

@@ -14,6 +14,8 @@ public abstract class BufferedRangeReader : IRangeReader
     private byte[]? _window;
     private long _windowStart;
     private int _windowLength;
+    // One read at a time: reads in flight at other offsets would refill the shared window mid-copy.
+    private readonly SemaphoreSlim _gate = new(1, 1);
 
     protected BufferedRangeReader(long length)
     {
@@ -34,21 +36,29 @@ public abstract class BufferedRangeReader : IRangeReader
         // Clamped to the bytes left in the file, so the cast to int cannot overflow: buffer.Length
         // is already an int.
         var wanted = (int)Math.Min(buffer.Length, Length - offset);
-        if (!Covers(offset, wanted) && !await FillAsync(offset, ct))
+        await _gate.WaitAsync(ct);
+        try
         {
-            return 0;
-        }
+            if (!Covers(offset, wanted) && !await FillAsync(offset, ct))
+            {
+                return 0;
+            }
 
-        var relative = (int)(offset - _windowStart);
-        // A fetch may return fewer bytes than asked, so a read can come back short even on a hit.
-        var available = Math.Min(wanted, _windowLength - relative);
-        if (available <= 0)
+            var relative = (int)(offset - _windowStart);
+            // A fetch may return fewer bytes than asked, so a read can come back short even on a hit.
+            var available = Math.Min(wanted, _windowLength - relative);
+            if (available <= 0)
+            {
+                return 0;
+            }
+
+            _window.AsSpan(relative, available).CopyTo(buffer.Span);
+            return available;
+        }
+        finally
         {
-            return 0;
+            _gate.Release();
         }
-
-        _window.AsSpan(relative, available).CopyTo(buffer.Span);
-        return available;
     }
 
     private bool Covers(long offset, int count)

@@ -167,15 +167,25 @@ public sealed class LocalFileStore : ISyncFileStore
         DateTime modifiedUtc,
         ILogger logger)
     {
-        // A path that would resolve outside the root is refused before anything touches disk.
+        // A path that would resolve outside the root is refused before anything is written; the
+        // temp file is removed on every failure.
         if (!TryResolve(relativePath, out var dest))
         {
             logger.LogWarning("store: rejected traversal path '{RelativePath}'", relativePath);
+            PartFile.Delete(localTempPath);
             return false;
         }
 
         try
         {
+            // Content that does not match the expected hash never becomes durable.
+            if (!string.Equals(ContentHash.OfFile(localTempPath), hash, StringComparison.OrdinalIgnoreCase))
+            {
+                logger.LogWarning("store: '{RelativePath}' does not match its hash", relativePath);
+                PartFile.Delete(localTempPath);
+                return false;
+            }
+
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
 
             // Same volume: a rename. Crosses volumes: a copy, a delete, and the same end result.
@@ -200,6 +210,7 @@ public sealed class LocalFileStore : ISyncFileStore
         catch (Exception ex)
         {
             logger.LogError(ex, "failed to write '{Dest}'", dest);
+            PartFile.Delete(localTempPath);
             return false;
         }
     }

@@ -103,8 +103,13 @@ public sealed class MultiRootFileStore : ISyncFileStore
         => Resolve(relativePath) is var (store, raw) ? store.OpenSequentialReadAsync(raw, ct) : Task.FromResult<Stream?>(null);
 
     public bool Promote(string localTempPath, string relativePath, string hash, DateTime createdUtc, DateTime modifiedUtc, ILogger logger)
-        => ResolveForWrite(relativePath, logger) is var (store, raw)
-           && store.Promote(localTempPath, raw, hash, createdUtc, modifiedUtc, logger);
+    {
+        if (ResolveForWrite(relativePath, logger) is var (store, raw))
+            return store.Promote(localTempPath, raw, hash, createdUtc, modifiedUtc, logger);
+        // A refused path removes the temp file too, as the contract says.
+        PartFile.Delete(localTempPath);
+        return false;
+    }
 
     public bool Delete(string relativePath, ILogger logger)
         => ResolveForWrite(relativePath, logger) is var (store, raw) && store.Delete(raw, logger);

@@ -177,8 +177,9 @@ internal static class SchemaMigration
 		{
 			db.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS Peers");
 		}
-		// Creates the model's tables that do not exist, here the table just dropped.
-		db.GetService<Microsoft.EntityFrameworkCore.Storage.IRelationalDatabaseCreator>().CreateTables();
+		// Creates the model's tables that do not exist, here the table just dropped; the others are
+		// left as they are.
+		db.Database.ExecuteSqlRaw(db.Database.GenerateCreateScript().Replace("CREATE TABLE ", "CREATE TABLE IF NOT EXISTS "));
 	}
 
 	private static List<string> KeyColumns(DbContext db, string table)
