@@ -3,10 +3,9 @@ using Microsoft.Extensions.Logging;
 namespace FileSync.Sync.Services;
 
 /// <summary>
-/// Where a deleted file's local copy goes under the "Delete Policy = Keep" setting (SPEC §16):
+/// Where a deleted file's local copy goes under the "Delete Policy = Keep" setting:
 /// instead of being deleted from disk, it's moved into the <c>.filesync.deleted</c> folder — inside
-/// the sync folder — preserving its relative path. SPEC §8: "the local file moves into an app-managed,
-/// hidden area".
+/// the sync folder — preserving its relative path.
 ///
 /// Slots next to <see cref="SyncFileWriter"/> because it needs the same inside-the-sync-folder path
 /// resolution. Not a replacement for it — <see cref="SyncFileWriter.MoveIntoPlace"/> still owns the
@@ -67,7 +66,7 @@ internal static class DeletedFileStore
         }
     }
 
-    /// <summary>Timestamp layout for the collision-disambiguation name — <c>yyyyMMdd'T'HHmmss'Z'</c> (SPEC §8).</summary>
+    /// <summary>Timestamp layout for the collision-disambiguation name — <c>yyyyMMdd'T'HHmmss'Z'</c>.</summary>
     private const string StampFormat = "yyyyMMdd'T'HHmmss'Z'";
 
     /// <summary>

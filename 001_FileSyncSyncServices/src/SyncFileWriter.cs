@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 namespace FileSync.Sync.Services;
 
 /// <summary>
-/// The timestamp-preserving file write described by SPEC §8: a downloaded temp file is moved into
+/// The timestamp-preserving file write: a downloaded temp file is moved into
 /// place and gets the peer's creation/modification time stamped on. The local change-watcher is
 /// expected to be paused (or its events suppressed) around this — that's the caller's job; this class
 /// is only about the disk write.
@@ -12,7 +12,7 @@ internal static class SyncFileWriter
 {
     /// <summary>
     /// Moves the already-written temp file into <paramref name="dest"/> and stamps the peer's
-    /// creation/modification time onto it (SPEC §8). A failure to set the creation time is only
+    /// creation/modification time onto it. A failure to set the creation time is only
     /// logged as a warning. Creates the destination's directory first. Returns
     /// <see langword="false"/> on I/O failure (logged) — leaving the temp file in place is harmless,
     /// the next full sync pass retries.
