@@ -1070,7 +1070,7 @@ public class UdpPeerService
             PublicEndpoint = publicEndpoint; // diagnostics: this node's echoed external endpoint
             // Only the previous echo from this same rendezvous is compared, so two servers
             // reporting different mappings don't count as a change.
-            IPEndPoint? previous = _reportedEndpoints.TryGetValue(from, out IPEndPoint? p) ? p : null;
+            IPEndPoint? previous = _reportedEndpoints.GetValueOrDefault(from);
             _reportedEndpoints[from] = publicEndpoint;
             // The echo arrives on every keepalive, so only a learned or changed endpoint
             // is logged at information level.
@@ -1123,7 +1123,7 @@ public class UdpPeerService
     {
         try
         {
-            // IPv4 only — the client socket binds with SocketFamily.InterNetwork.
+            // IPv4 only — the client socket binds with AddressFamily.InterNetwork.
             using Socket probe = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // Connecting a datagram socket sends nothing. It only makes the OS pick the route, and
             // with it the local address used toward the target.
