@@ -13,7 +13,7 @@ internal sealed class BlockAssembler
     /// <summary>
     /// One block is 2048 chunks × 1200 bytes = 2,457,600 bytes.
     /// </summary>
-    private const int BlockChunks = 2048;
+    private const int BlockChunks = UdpProtocol.BlockChunks;
     private const int ChunkDataSize = 1200;
 
     private readonly SafeFileHandle _handle;

@@ -743,7 +743,7 @@ public class UdpPeerService
         for (int i = 0; i < count; i++)
         {
             BinaryPrimitives.WriteInt32BigEndian(
-                payload.AsSpan(i * UdpTransferProtocol.ChunkIndexSize, 4), missing[i]);
+                payload.AsSpan(i * UdpTransferProtocol.ChunkIndexSize, UdpTransferProtocol.ChunkIndexSize), missing[i]);
         }
 
         // This logs the full missing count, which can exceed the number of indices actually sent.
@@ -1399,7 +1399,7 @@ public class UdpPeerService
             return;
         }
 
-        int block = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(1, 4));
+        int block = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(1, UdpTransferProtocol.BlockIndexSize));
         // An ack counts as activity, so a slow but live downloader keeps its reader open.
         transfer.Touch();
         transfer.CompleteRound(block, BlockFeedbackKind.Ack, missing: null);
@@ -1416,7 +1416,7 @@ public class UdpPeerService
         Span<byte> span = buf.AsSpan(1);
         // The payload needs a 4-byte block index plus a 256-byte bitmap: 2048 chunk slots at one
         // bit each. Anything shorter is ignored.
-        if (span.Length < 4 + 256)
+        if (span.Length < UdpTransferProtocol.BlockIndexSize + 256)
         {
             return;
         }
@@ -1462,7 +1462,7 @@ public class UdpPeerService
         for (int i = 0; i < count; i++)
         {
             missing.Add(BinaryPrimitives.ReadInt32BigEndian(
-                buf.AsSpan(1 + (i * UdpTransferProtocol.ChunkIndexSize), 4)));
+                buf.AsSpan(1 + (i * UdpTransferProtocol.ChunkIndexSize), UdpTransferProtocol.ChunkIndexSize)));
         }
 
         transfer.Touch();
@@ -1562,7 +1562,7 @@ public class UdpPeerService
         buffer.AsSpan(0, got).CopyTo(payload.AsSpan(UdpTransferProtocol.ChunkIndexSize));
         // Only the 4-byte index plus the bytes actually read are sent, not the whole payload
         // buffer.
-        await transfer.Sink(UdpTransferProtocol.DataMagic, payload.AsMemory(0, 4 + got), ct);
+        await transfer.Sink(UdpTransferProtocol.DataMagic, payload.AsMemory(0, UdpTransferProtocol.ChunkIndexSize + got), ct);
     }
 
     /// <summary>Drops outgoing-transfer state for any peer idle longer than <see cref="TransferTimeout"/>,
@@ -2212,7 +2212,7 @@ public class UdpPeerService
         /// </summary>
         private void OnData(byte[] payload)
         {
-            int idx = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(0, 4));
+            int idx = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(0, UdpTransferProtocol.ChunkIndexSize));
             ConcurrentDictionary<int, byte>? seen = _legacySeen;
             if (seen is not null)
             {
@@ -2223,7 +2223,7 @@ public class UdpPeerService
                 }
 
                 long offset = (long)idx * UdpTransferProtocol.ChunkSize;
-                ReadOnlySpan<byte> chunk = payload.AsSpan(4);
+                ReadOnlySpan<byte> chunk = payload.AsSpan(UdpTransferProtocol.ChunkIndexSize);
                 // Oversized chunks, and chunks that would run past the declared length, are
                 // dropped. A legacy peer can therefore never grow the file beyond its header's
                 // length.
@@ -2250,7 +2250,7 @@ public class UdpPeerService
                 return;
             }
 
-            blocks.OnData(idx, payload.AsSpan(4));
+            blocks.OnData(idx, payload.AsSpan(UdpTransferProtocol.ChunkIndexSize));
         }
 
         private async Task OnEndAsync()
@@ -2655,7 +2655,7 @@ public class UdpPeerService
         /// <summary>
         /// A full block is 2048 × 1200 = 2,457,600 bytes, and its missing bitmap is 256 bytes.
         /// </summary>
-        public const int BlockChunks = 2048;
+        public const int BlockChunks = UdpProtocol.BlockChunks;
         public const int ProtocolVersion = 2;
         public const int SecureProtocolVersion = 2;
     }

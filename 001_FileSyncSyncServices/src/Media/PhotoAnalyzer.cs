@@ -154,7 +154,7 @@ public sealed class PhotoAnalyzer : IPhotoAnalyzer, IDisposable {
         return Suppress(detected, NmsIoU)
             .Where(f => f.W >= MinFacePixels && f.H >= MinFacePixels)
             .OrderByDescending(f => f.W * f.H)
-            .Take(64)
+            .Take(MediaProtocol.MaxFaces)
             .ToList();
     }
 
