@@ -98,8 +98,7 @@ internal sealed class BlockAssembler
     {
         lock (_gate)
         {
-            int n = ChunksInBlock(_currentBlock);
-            return BlockBitmap.Encode(_currentBlock, _seen.AsSpan(0, n));
+            return BlockBitmap.Encode(_currentBlock, _seen.AsSpan(0, ChunksInBlock(_currentBlock)));
         }
     }
 

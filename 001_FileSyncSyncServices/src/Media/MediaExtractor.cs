@@ -51,7 +51,7 @@ public static class MediaExtractor
             ?? throw new InvalidDataException($"'{Path.GetFileName(relativePath)}' is not an image this client can read.");
         origin = codec.EncodedOrigin;
         var (w, h) = (codec.Info.Width, codec.Info.Height);
-        var turned = (int)origin >= (int)SKEncodedOrigin.LeftTop;
+        var turned = origin >= SKEncodedOrigin.LeftTop;
         (uprightWidth, uprightHeight) = turned ? (h, w) : (w, h);
 
         // The codec decodes straight to a smaller size where it can (JPEG: in eighths, to the
@@ -110,7 +110,7 @@ public static class MediaExtractor
             SKEncodedOrigin.LeftBottom => new SKMatrix(0, 1, 0, -1, 0, w, 0, 0, 1),
             _ => SKMatrix.Identity,
         };
-        var turned = (int)origin >= (int)SKEncodedOrigin.LeftTop;
+        var turned = origin >= SKEncodedOrigin.LeftTop;
         var upright = new SKBitmap(new SKImageInfo(turned ? source.Height : source.Width, turned ? source.Width : source.Height,
             SKColorType.Rgba8888, SKAlphaType.Premul));
         using var canvas = new SKCanvas(upright);
