@@ -237,9 +237,9 @@ public sealed class PhotoAnalyzer : IPhotoAnalyzer, IDisposable {
     }
 
     internal static float IoU(Face a, Face b) {
-        float ix = Math.Max(a.X, b.X), iy = Math.Max(a.Y, b.Y);
-        float ax = Math.Min(a.X + a.W, b.X + b.W), ay = Math.Min(a.Y + a.H, b.Y + b.H);
-        float intersection = Math.Max(0, ax - ix) * Math.Max(0, ay - iy);
+        float left = Math.Max(a.X, b.X), top = Math.Max(a.Y, b.Y);
+        float right = Math.Min(a.X + a.W, b.X + b.W), bottom = Math.Min(a.Y + a.H, b.Y + b.H);
+        float intersection = Math.Max(0, right - left) * Math.Max(0, bottom - top);
         float union = (a.W * a.H) + (b.W * b.H) - intersection;
         // Degenerate boxes with no area give 0, not a division by zero.
         return union <= 0 ? 0 : intersection / union;

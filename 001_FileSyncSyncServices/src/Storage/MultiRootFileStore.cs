@@ -34,9 +34,9 @@ public sealed class MultiRootFileStore : ISyncFileStore
 
         // The catch-all root (empty prefix) holds the scratch folder;
         // without one the first folder does.
-        var all = Array.FindIndex(_folders, f => f.Prefix.Length == 0);
+        var catchAll = Array.FindIndex(_folders, f => f.Prefix.Length == 0);
         // With no catch-all root this falls back to index 0, which needs at least one folder.
-        _primary = _stores[all >= 0 ? all : 0];
+        _primary = _stores[catchAll >= 0 ? catchAll : 0];
     }
 
     /// <summary>The store's identity.</summary>

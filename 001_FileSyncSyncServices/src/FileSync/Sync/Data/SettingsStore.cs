@@ -158,7 +158,7 @@ public class SettingsStore
 	{
 		using var db = _factory.CreateDbContext();
 		db.ServerShares
-			.Where(s => !db.Servers.Any(v => v.Id == s.ServerId) || !db.Shares.Any(h => h.Id == s.ShareId))
+			.Where(s => !db.Servers.Any(server => server.Id == s.ServerId) || !db.Shares.Any(share => share.Id == s.ShareId))
 			.ExecuteDelete();
 	}
 

@@ -33,7 +33,7 @@ public static class ShareFolderIndexPurge
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
         var purged = 0;
-        var promoted = 0;
+        var restored = 0;
 
         // An empty prefix covers the whole share, so removing it drops every live row of the share
         // without any path matching.
@@ -87,7 +87,7 @@ public static class ShareFolderIndexPurge
 
             if (deletedPaths.Count > 0)
             {
-                promoted = await db.Files
+                restored = await db.Files
                     .Where(fi => fi.Deleted && fi.ShareId == shareId && deletedPaths.Contains(fi.RelativePath))
                     .ExecuteUpdateAsync(s => s.SetProperty(fi => fi.Deleted, false), ct);
             }
@@ -97,7 +97,7 @@ public static class ShareFolderIndexPurge
         // transaction without committing discards the deletes and updates.
         await tx.CommitAsync(ct);
 
-        return new ShareFolderPurgeResult(purged, promoted);
+        return new ShareFolderPurgeResult(purged, restored);
     }
 
     private static bool SameFolder(ShareFolder first, ShareFolder second)
