@@ -44,12 +44,12 @@ public static class PartFile
         try
         {
             var statePath = StatePathFor(partPath);
-            if (!System.IO.File.Exists(statePath) || !System.IO.File.Exists(partPath))
+            if (!File.Exists(statePath) || !File.Exists(partPath))
             {
                 return 0;
             }
 
-            var state = JsonSerializer.Deserialize<PartState>(System.IO.File.ReadAllText(statePath));
+            var state = JsonSerializer.Deserialize<PartState>(File.ReadAllText(statePath));
             // A sidecar claiming zero blocks, or one recorded for a different hash, gives nothing
             // to resume; the hash match ignores case.
             if (state == null || state.CompletedBlocks <= 0
@@ -92,7 +92,7 @@ public static class PartFile
             // The length is read at save time, so it only describes durable bytes if the part file
             // was flushed first.
             var length = new FileInfo(partPath).Length;
-            System.IO.File.WriteAllText(
+            File.WriteAllText(
                 StatePathFor(partPath),
                 JsonSerializer.Serialize(new PartState(hash, length, completedBlocks)));
         }
@@ -115,7 +115,7 @@ public static class PartFile
     {
         try
         {
-            System.IO.File.Delete(path);
+            File.Delete(path);
         }
         catch
         {
@@ -131,7 +131,7 @@ public static class PartFile
     {
         try
         {
-            if (!System.IO.Directory.Exists(tempDir))
+            if (!Directory.Exists(tempDir))
             {
                 return;
             }
@@ -139,11 +139,11 @@ public static class PartFile
             // Files written exactly at the cutoff are kept, since only strictly older ones are
             // dropped.
             var cutoff = DateTime.UtcNow - maxAge;
-            foreach (var part in System.IO.Directory.EnumerateFiles(
+            foreach (var part in Directory.EnumerateFiles(
                          tempDir, "*" + PartSuffix))
             {
                 // Push partials also end in ".part", so this sweeps them by the same age rule.
-                if (System.IO.File.GetLastWriteTimeUtc(part) >= cutoff)
+                if (File.GetLastWriteTimeUtc(part) >= cutoff)
                 {
                     continue;
                 }
@@ -155,12 +155,12 @@ public static class PartFile
             }
 
             // A sidecar without its part (interrupted between the two writes) is noise.
-            foreach (var state in System.IO.Directory.EnumerateFiles(
+            foreach (var state in Directory.EnumerateFiles(
                          tempDir, "*" + StateSuffix))
             {
                 // This mirrors StatePathFor, e.g. "abc.part.state" maps back to "abc.part".
                 var partPath = state[..^StateSuffix.Length] + PartSuffix;
-                if (!System.IO.File.Exists(partPath))
+                if (!File.Exists(partPath))
                 {
                     TryDelete(state);
                 }
