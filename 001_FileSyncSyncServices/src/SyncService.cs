@@ -765,8 +765,7 @@ public class SyncService
 	{
 		if (!HasShareSettings(s)) return false;
 
-		var root = s.SyncFolder;
-		var store = Stores.For(root);
+		var store = Stores.For(s.SyncFolder);
 		if (store is null || !store.Exists) return false;
 		var spaceRoot = store.ScratchDirectory;
 
@@ -1265,7 +1264,7 @@ public class SyncService
 		var checkpointChanges = 0;
 		var firstDiscoveryReported = false;
 		var removed = 0;
-		var elapsed = System.Diagnostics.Stopwatch.StartNew();
+		var scanTimer = System.Diagnostics.Stopwatch.StartNew();
 		// The start of a share's first scan this run is logged at Information, later ones at Debug.
 		var firstOfRun = _scannedThisRun.Add(settings.ShareId);
 		_logger.Log(firstOfRun ? LogLevel.Information : LogLevel.Debug, "scan[{Share}]: started '{Root}' ({ExistingCount} indexed files)", settings.FileShareName, root, existing.Count);
@@ -1381,8 +1380,8 @@ public class SyncService
 				.ExecuteDeleteAsync(ct);
 		}
 
-		var level = ScanCompletionLevel(firstOfRun, discoveredChanges + removed, elapsed.Elapsed);
-		_logger.Log(level, "scan[{Share}]: completed ({SeenCount} files, {ChangedCount} changed, {RemovedCount} removed) in {ElapsedSeconds:F1}s", settings.FileShareName, seen.Count, discoveredChanges, removed, elapsed.Elapsed.TotalSeconds);
+		var level = ScanCompletionLevel(firstOfRun, discoveredChanges + removed, scanTimer.Elapsed);
+		_logger.Log(level, "scan[{Share}]: completed ({SeenCount} files, {ChangedCount} changed, {RemovedCount} removed) in {ElapsedSeconds:F1}s", settings.FileShareName, seen.Count, discoveredChanges, removed, scanTimer.Elapsed.TotalSeconds);
 		return true;
 	}
 
