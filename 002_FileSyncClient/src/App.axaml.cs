@@ -148,7 +148,7 @@ public class App : Application
         services.AddSingleton<UdpPeerService>();
         services.AddSingleton<SyncService>();
         services.AddSingleton<HubConnectionService>();
-        services.AddSingleton(sp => new FileSync.Client.Services.FolderChangeCoordinator(
+        services.AddSingleton(sp => new FolderChangeCoordinator(
             sp.GetRequiredService<SyncService>().StopAsync, sp.GetRequiredService<HubConnectionService>().StopAsync,
             sp.GetRequiredService<SyncService>().Start, sp.GetRequiredService<HubConnectionService>().Start,
             FolderChangeDrainTimeout));

@@ -2,8 +2,6 @@ namespace FileSync.Client.ViewModels;
 
 public sealed record ShareChoice(int Id, string Label)
 {
-    public int Id { get; init; } = Id;
-    public string Label { get; init; } = Label;
     public bool IsNew => Id == 0;
 
     /// <summary>
