@@ -322,8 +322,8 @@ public class SyncService
     private bool TryResolveDest(string syncFolder, string relativePath, out string dest) =>
         SyncFileWriter.TryResolveDest(syncFolder, relativePath, _logger, out dest);
 
-    private bool MoveIntoPlace(string tmp, string dest, ReconcileAction mf) =>
-        SyncFileWriter.MoveIntoPlace(tmp, dest, mf.CreatedUtc, mf.ModifiedUtc, _logger);
+    private bool MoveIntoPlace(string tmp, string dest, ReconcileAction action) =>
+        SyncFileWriter.MoveIntoPlace(tmp, dest, action.CreatedUtc, action.ModifiedUtc, _logger);
 
     private void DeleteLocalFile(string syncFolder, string relativePath, bool keepDeleted)
     {
