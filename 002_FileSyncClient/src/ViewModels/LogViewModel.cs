@@ -7,9 +7,6 @@ namespace FileSync.Client.ViewModels;
 
 public partial class LogViewModel : ObservableObject
 {
-    /// <summary>
-    /// Stop then Start resets the interval.
-    /// </summary>
     private static readonly string LogDir = Path.Combine(AppContext.BaseDirectory, "logs");
     /// <summary>
     /// Only the last 256 KiB of a log is read.

@@ -5,7 +5,7 @@ public sealed record ShareChoice(int Id, string Label)
     public bool IsNew => Id == 0;
 
     /// <summary>
-    /// Builds the dropdown entries of a role, labelling a share by the folders it maps,
+    /// Builds the dropdown entries, labelling a share by the folders it maps,
     /// since a <c>FileShareName</c> repeated across shares could only be told apart by Id.
     /// </summary>
     public static List<ShareChoice> From(IEnumerable<FileSync.Sync.Data.ShareConfig> shares)
