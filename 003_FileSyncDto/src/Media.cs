@@ -1,13 +1,11 @@
-using System.Collections.Generic;
-
 namespace FileSync.Dto;
 
 /// What the agent records from an image.
 public sealed record MediaExtractResult(
         bool Failed = false,
         string? Error = null,
-        System.DateTime? TakenLocal = null,
-        System.DateTime? TakenUtc = null,
+        DateTime? TakenLocal = null,
+        DateTime? TakenUtc = null,
         int? OffsetMinutes = null,
         string? DateSource = null,
         double? Latitude = null,
@@ -79,5 +77,5 @@ public static class MediaProtocol
     /// <summary>
     /// A TimeSpan cannot be const, so the fifteen minutes are static readonly.
     /// </summary>
-    public static readonly System.TimeSpan LeaseDuration = System.TimeSpan.FromMinutes(15);
+    public static readonly TimeSpan LeaseDuration = TimeSpan.FromMinutes(15);
 }
